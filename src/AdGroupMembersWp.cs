@@ -39,25 +39,34 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         protected TreeView TreeView1;
         protected Label lblErrors;
 
+        [Personalizable(PersonalizationScope.Shared)]
         public string LdapQuery { get; set; }
         /// <summary>
         /// Only the exact strings "Display site users" and "Display users and groups from specific
         /// OU" build anything. Any other value leaves the tree empty.
         /// </summary>
+        [Personalizable(PersonalizationScope.Shared)]
         public string Opcije { get; set; }
         /// <summary>
         /// When empty, the directory context is opened at the domain root instead of a container.
         /// </summary>
+        [Personalizable(PersonalizationScope.Shared)]
         public string Ou { get; set; }
+        [Personalizable(PersonalizationScope.Shared)]
         public bool ShowErrors { get; set; }
+        [Personalizable(PersonalizationScope.Shared)]
         public bool UseCustomCssFile { get; set; }
+        [Personalizable(PersonalizationScope.Shared)]
         public string CustomCssFileUrl { get; set; }
+        [Personalizable(PersonalizationScope.Shared)]
         public bool DisplayUserDetails { get; set; }
+        [Personalizable(PersonalizationScope.Shared)]
         public bool DisplayLyncStatus { get; set; }
         /// <summary>
         /// Recognised values are "UPN", "mail" and "proxyAddress". Any other value gives the
         /// presence icon an empty address.
         /// </summary>
+        [Personalizable(PersonalizationScope.Shared)]
         public string DisplayLyncStatusAttribute { get; set; }
 
         /// <summary>

@@ -227,6 +227,9 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 ldap.Text = webPart.LdapQuery;
                 // The stored value must be one of the item values above, which are the item texts.
                 opcije.SelectedValue = webPart.Opcije;
+                // Setting SelectedValue in code raises no SelectedIndexChanged event, so the OU box's
+                // Enabled is copied here by hand, as for the CSS box below.
+                ou.Enabled = webPart.Opcije == "Display users and groups from specific OU";
                 ou.Text = webPart.Ou;
                 errors.Checked = webPart.ShowErrors;
                 cssLinkCheckBox.Checked = webPart.UseCustomCssFile;
