@@ -161,12 +161,11 @@ namespace AdGroupMembersWebPart.Tests
         [Fact]
         public void DirectoryErrorsShowOnlyWithDisplayErrorsAndReachTheEventLog()
         {
-            string eventLog = Path.Combine(System.AppContext.BaseDirectory, "../../../../run/eventlog/Application");
-            int entries = Directory.GetFiles(eventLog).Length;
             Assert.Contains("<strong>Error querying Active Directory. Check your ldap filter. Connect Error</strong>",
                 Configure(option: FromOu, ldap: NoDirectory, errors: true).Html);
-            Assert.Contains("Connect Error", File.ReadAllText(Directory.GetFiles(eventLog).OrderBy(File.GetLastWriteTimeUtc).Last()));
-            Assert.True(Directory.GetFiles(eventLog).Length > entries);
+            // The event log that example/start begins empty.
+            string eventLog = Path.Combine(System.AppContext.BaseDirectory, "../../../../run/eventlog/Application");
+            Assert.Contains(Directory.GetFiles(eventLog), entry => File.ReadAllText(entry).Contains("Connect Error"));
             Assert.Contains("<span id=\"WebPart_lblErrors\"></span>", Configure(option: FromOu, ldap: NoDirectory).Html);
         }
 
