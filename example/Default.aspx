@@ -1,5 +1,6 @@
 <%@ Page Language="C#" Inherits="ExampleHost.HostPage" %>
 <%@ Register TagPrefix="wp" Namespace="AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart" Assembly="AdGroupMembersWebPart" %>
+<%-- The example host's page: the web part, as SharePoint puts it on a page, and its tool pane. --%>
 <!DOCTYPE html>
 <html>
 <head><title>People and groups</title></head>

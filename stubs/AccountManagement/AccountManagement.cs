@@ -76,7 +76,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class Principal : IDisposable
+    public abstract class Principal : IDisposable
     {
         protected internal readonly PrincipalContext Context;
         private DirectoryEntry _entry;
@@ -132,7 +132,7 @@ namespace System.DirectoryServices.AccountManagement
         /// <summary>
         /// The LDAP filter that finds the principals of this kind that match what was set on it.
         /// </summary>
-        internal virtual string QueryFilter { get { return null; } }
+        internal abstract string QueryFilter { get; }
 
         protected static string BitFilter(string attribute, string bit, bool? set)
         {
