@@ -171,7 +171,7 @@ namespace System.DirectoryServices.AccountManagement
 
         internal override string QueryFilter
         {
-            get { return "(&(objectClass=user)" + BitFilter("userAccountControl", "2", Enabled == null ? (bool?)null : !Enabled.Value) + ")"; }
+            get { return "(&(objectClass=user)" + BitFilter("userAccountControl", "2", !Enabled) + ")"; }
         }
 
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
