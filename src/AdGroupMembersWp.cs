@@ -204,7 +204,19 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
 
                     if (Opcije == "Display site users")
                     {
-                        DisplaySiteUsers(TreeView1, LdapQuery);
+                        // The directory context that DisplaySiteUsers opens throws when the domain
+                        // can't be reached.
+                        try
+                        {
+                            DisplaySiteUsers(TreeView1, LdapQuery);
+                        }
+                        catch (Exception exception)
+                        {
+                            Logger.ToLog(exception);
+                            _errors = _errors + "Error querying Active Directory. Check your ldap filter. " + exception.Message;
+
+                            Logger.ToLogEvent(exception, "Error");
+                        }
                     }
                     else if (Opcije == "Display users and groups from specific OU")
                     {
@@ -216,13 +228,12 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
 
                                 // Directory queries run under the application pool identity rather
                                 // than the signed-in user.
+                                // The Ou value is passed as the container, so the searches in
+                                // DisplayGroupsFromOu are limited to that unit and below.
                                 using (HostingEnvironment.Impersonate())
+                                using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery, Ou))
                                 {
-                                    // The Ou value is passed as the container, so the searches in
-                                    // DisplayGroupsFromOu are limited to that unit and below.
-                                    PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery, Ou);
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
-                                    principalContext.Dispose();
                                 }
                                                                           
                                 
@@ -240,10 +251,9 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                             try
                             {
                                 using (HostingEnvironment.Impersonate())
+                                using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery))
                                 {
-                                    PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery);
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
-                                    principalContext.Dispose();
                                 }
                                 
 
@@ -411,6 +421,8 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 catch (Exception exception)
                 {
                     Logger.ToLog(exception);
+                    _errors += exception.Message;
+                    userNameWithLyncSpanImage = HttpUtility.HtmlEncode(userName);
                 }
             }
             else
@@ -607,7 +619,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             var spUsers = web.AllUsers;
 
             // Look at group
-            GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, groupName);
+            GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, IdentityType.Name, groupName);
             if (groupPrincipal != null)
             {
                 try
@@ -811,11 +823,10 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         private void GetGroupMembersFromSpecificOu(string groupName, TreeNode treeNode, string siteUrl, string ldapQuery)
         {
             using (HostingEnvironment.Impersonate())
+            using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, ldapQuery))
             {
-                PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, ldapQuery);
-
                 // Look at group
-                GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, groupName);
+                GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, IdentityType.Name, groupName);
 
                 if (groupPrincipal != null)
                 {
@@ -848,7 +859,6 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                     }
 
                     groupPrincipal.Dispose();
-                    principalContext.Dispose();
                 }
             }
 

@@ -225,9 +225,10 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             if (webPart != null)
             {
                 ldap.Text = webPart.LdapQuery;
-                // The stored value must be one of the item values above, which are the item texts.
-                opcije.SelectedValue = webPart.Opcije;
-                // Setting SelectedValue in code raises no SelectedIndexChanged event, so the OU box's
+                // The item values are the item texts; a stored value that matches none, such as the
+                // empty one saved with no option chosen, clears the choice.
+                opcije.SelectedIndex = opcije.Items.IndexOf(opcije.Items.FindByValue(webPart.Opcije));
+                // Setting the selection in code raises no SelectedIndexChanged event, so the OU box's
                 // Enabled is copied here by hand, as for the CSS box below.
                 ou.Enabled = webPart.Opcije == "Display users and groups from specific OU";
                 ou.Text = webPart.Ou;
@@ -241,9 +242,9 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 displayLyncStatus.Checked = webPart.DisplayLyncStatus;
                 // Enabled is set directly for the same reason as the CSS box.
                 displayLyncStatusRadioButtonList.Enabled = webPart.DisplayLyncStatus;
-                // The stored attribute has to be "UPN", "mail" or "proxyAddress", the values given
-                // on lines 111-113.
-                displayLyncStatusRadioButtonList.SelectedValue = webPart.DisplayLyncStatusAttribute;
+                // The item values are "UPN", "mail" and "proxyAddress"; the empty attribute saved with
+                // Lync status off matches none and clears the choice.
+                displayLyncStatusRadioButtonList.SelectedIndex = displayLyncStatusRadioButtonList.Items.IndexOf(displayLyncStatusRadioButtonList.Items.FindByValue(webPart.DisplayLyncStatusAttribute));
             }
 
         }

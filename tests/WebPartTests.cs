@@ -131,6 +131,8 @@ namespace AdGroupMembersWebPart.Tests
 
             page = Configure(option: FromOu, ou: Employees).Expand("Developers");
             Assert.Equal(new (string, string)[] { ("Ana Novak", null), ("Dana Vidmar", null), ("Testers", null) }, page.Nodes.Skip(5));
+            // Testers' account name (QA-Testers) differs from the name that its node shows.
+            Assert.Equal(("Bor Kranjc", null), page.Expand("Testers").Nodes[4]);
         }
 
         [Fact]
@@ -167,6 +169,7 @@ namespace AdGroupMembersWebPart.Tests
             string eventLog = Path.Combine(System.AppContext.BaseDirectory, "../../../../run/eventlog/Application");
             Assert.Contains(Directory.GetFiles(eventLog), entry => File.ReadAllText(entry).Contains("Connect Error"));
             Assert.Contains("<span id=\"WebPart_lblErrors\"></span>", Configure(option: FromOu, ldap: NoDirectory).Html);
+            Assert.Contains("Check your ldap filter. Connect Error", Configure(ldap: NoDirectory, errors: true).Html);
         }
 
         [Fact]

@@ -14,7 +14,8 @@ namespace System.DirectoryServices.AccountManagement
 
     public enum IdentityType
     {
-        SamAccountName
+        SamAccountName,
+        Name
     }
 
     /// <summary>
@@ -140,11 +141,12 @@ namespace System.DirectoryServices.AccountManagement
             return set == null ? "" : set.Value ? test : "(!" + test + ")";
         }
 
-        protected static T FindOne<T>(PrincipalContext context, string objectClass, string samAccountName) where T : Principal
+        protected static T FindOne<T>(PrincipalContext context, string objectClass, IdentityType identityType, string identityValue) where T : Principal
         {
-            // A name given as DOMAIN\name is looked up by name, as in AD.
-            string name = samAccountName.Substring(samAccountName.LastIndexOf('\\') + 1);
-            return context.FindAll("(&(objectClass=" + objectClass + ")(sAMAccountName=" + PrincipalContext.Escape(name) + "))").OfType<T>().FirstOrDefault();
+            // A Name is the entry's common name; an account name given as DOMAIN\name is looked up by name, as in AD.
+            string match = identityType == IdentityType.Name ? "(cn=" + PrincipalContext.Escape(identityValue) + ")"
+                : "(sAMAccountName=" + PrincipalContext.Escape(identityValue.Substring(identityValue.LastIndexOf('\\') + 1)) + ")";
+            return context.FindAll("(&(objectClass=" + objectClass + ")" + match + ")").OfType<T>().FirstOrDefault();
         }
     }
 
@@ -181,7 +183,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            return FindOne<UserPrincipal>(context, "user", identityValue);
+            return FindOne<UserPrincipal>(context, "user", identityType, identityValue);
         }
     }
 
@@ -207,7 +209,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public static GroupPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            return FindOne<GroupPrincipal>(context, "group", identityValue);
+            return FindOne<GroupPrincipal>(context, "group", identityType, identityValue);
         }
 
         /// <summary>
