@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics.Eventing.Reader;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Linq;
-using System.Security.Principal;
 using System.Web.Hosting;
 using System.Web;
 using System.Web.UI;
@@ -14,7 +12,6 @@ using System.Web.UI.WebControls.WebParts;
 using AdGroupMembersWebPart.Classes.Logging;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using SearchScope = System.DirectoryServices.AccountManagement.ContextType;
 
 namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
 {
@@ -231,7 +228,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                                 // The Ou value is passed as the container, so the searches in
                                 // DisplayGroupsFromOu are limited to that unit and below.
                                 using (HostingEnvironment.Impersonate())
-                                using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery, Ou))
+                                using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, LdapQuery, Ou))
                                 {
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
                                 }
@@ -251,7 +248,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                             try
                             {
                                 using (HostingEnvironment.Impersonate())
-                                using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery))
+                                using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, LdapQuery))
                                 {
                                     DisplayGroupsFromOu(principalContext, TreeView1, LdapQuery);
                                 }
@@ -303,7 +300,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
 
             using (HostingEnvironment.Impersonate())
             {
-                principalContext = new PrincipalContext(SearchScope.Domain, ldapQuery);
+                principalContext = new PrincipalContext(ContextType.Domain, ldapQuery);
                 
                 foreach (SPGroup item in sorSiteGroups)
                 {
@@ -475,7 +472,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 {
                     try
                     {
-                        PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, LdapQuery);
+                        PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, LdapQuery);
 
                         // In OU mode, members are read through GetGroupMembersFromSpecificOu. The
                         // context created above is then opened but not used by that branch.
@@ -513,7 +510,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 else if (DisplayUserDetails && treeNode.Value.Contains(";user;"))
                 {
                     // This context uses the current domain, not LdapQuery, to look up the user.
-                    PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain);
+                    PrincipalContext principalContext = new PrincipalContext(ContextType.Domain);
 
                     try
                     {
@@ -566,7 +563,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                             {
                                 // A new domain context is opened and disposed for each non-group
                                 // member.
-                                using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain))
+                                using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain))
                                 {
 
                                     string sorUserInfoUrl = siteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + userListId + "&ID=" + user.ID;
@@ -823,7 +820,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         private void GetGroupMembersFromSpecificOu(string groupName, TreeNode treeNode, string siteUrl, string ldapQuery)
         {
             using (HostingEnvironment.Impersonate())
-            using (PrincipalContext principalContext = new PrincipalContext(SearchScope.Domain, ldapQuery))
+            using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, ldapQuery))
             {
                 // Look at group
                 GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, IdentityType.Name, groupName);
