@@ -283,16 +283,16 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         private void DisplaySiteUsers(TreeView treeView, string ldapQuery)
         {
             SPWeb web = SPContext.Current.Web;
-            SPSite sorSpSite = SPContext.Current.Site;
-            string sorSiteUrl = sorSpSite.Url;
-            SPList siteUserInfoList = sorSpSite.RootWeb.SiteUserInfoList;
+            SPSite site = SPContext.Current.Site;
+            string siteUrl = site.Url;
+            SPList siteUserInfoList = site.RootWeb.SiteUserInfoList;
             Guid siteUserInfoListId = siteUserInfoList.ID;
             
 
-            SPGroupCollection sorSiteGroups = web.Groups;
+            SPGroupCollection siteGroups = web.Groups;
 
 
-            SPUserCollection sorSiteUsers = web.Users;
+            SPUserCollection siteUsers = web.Users;
 
             PrincipalContext principalContext;
 
@@ -302,15 +302,15 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             {
                 principalContext = new PrincipalContext(ContextType.Domain, ldapQuery);
                 
-                foreach (SPGroup item in sorSiteGroups)
+                foreach (SPGroup item in siteGroups)
                 {
                     // Node text is HTML-encoded here and decoded again in the populate handler to
                     // recover the group name for lookup. The two calls must stay paired. Groups
                     // whose membership the current user cannot see get no link and no target.
-                    CreateNewTreeNode(HttpUtility.HtmlEncode(item.Name), sorSiteUrl + "/_layouts/15/images/ADGroupMembersWebPart/group.png", item.CanCurrentUserViewMembership ? web.Url + "/_layouts/userdisp.aspx?id=" + item.ID : "", true, Guid.NewGuid() + ";SpGroup", true, null, item.CanCurrentUserViewMembership ? "_blank" : "", treeView);
+                    CreateNewTreeNode(HttpUtility.HtmlEncode(item.Name), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/group.png", item.CanCurrentUserViewMembership ? web.Url + "/_layouts/userdisp.aspx?id=" + item.ID : "", true, Guid.NewGuid() + ";SpGroup", true, null, item.CanCurrentUserViewMembership ? "_blank" : "", treeView);
                 }
 
-                foreach (SPUser user in sorSiteUsers)
+                foreach (SPUser user in siteUsers)
                 {
                     // A failure on one user is logged and appended to the error text, and the loop
                     // moves on to the remaining users.
@@ -320,20 +320,20 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                         {
                             // The link points at the user's item in the root web's user
                             // information list, using the list id and the user's numeric id.
-                            string userUrlInList = sorSiteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + siteUserInfoListId + "&ID=" + user.ID;
+                            string userUrlInList = siteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + siteUserInfoListId + "&ID=" + user.ID;
 
 
                             // The node Value is "<guid>;user;<login>". The populate handler takes
                             // the part after the last ';' as the login, and the random GUID keeps
                             // values unique among nodes.
-                            CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.LoginName, user.Name, userUrlInList), sorSiteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", userUrlInList, DisplayUserDetails, Guid.NewGuid() + ";user;" + user.LoginName, DisplayUserDetails, null, "_blank", treeView);
+                            CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.LoginName, user.Name, userUrlInList), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", userUrlInList, DisplayUserDetails, Guid.NewGuid() + ";user;" + user.LoginName, DisplayUserDetails, null, "_blank", treeView);
                         }
 
                         if (user.IsDomainGroup)
                         {
                             // Domain groups get the ";SecurityGroup" suffix, so expanding them
                             // queries the directory instead of SharePoint.
-                            CreateNewTreeNode(HttpUtility.HtmlEncode(user.Name), sorSiteUrl + "/_layouts/15/images/ADGroupMembersWebPart/Domaingroup.png", sorSiteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + siteUserInfoListId + "&ID=" + user.ID, true, Guid.NewGuid() + ";SecurityGroup", true, null, "_blank", treeView);
+                            CreateNewTreeNode(HttpUtility.HtmlEncode(user.Name), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/Domaingroup.png", siteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + siteUserInfoListId + "&ID=" + user.ID, true, Guid.NewGuid() + ";SecurityGroup", true, null, "_blank", treeView);
                         }
                     }
                     catch (Exception exception)
@@ -448,10 +448,10 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             {
 
                 // Get site and web information
-                SPSite sorSpSite = SPContext.Current.Site;
-                string sorSiteUrl = sorSpSite.Url;
-                SPWeb sorWeb = SPContext.Current.Web;
-                Guid siteUserInfoListID = sorSpSite.RootWeb.SiteUserInfoList.ID;
+                SPSite site = SPContext.Current.Site;
+                string siteUrl = site.Url;
+                SPWeb web = SPContext.Current.Web;
+                Guid siteUserInfoListID = site.RootWeb.SiteUserInfoList.ID;
 
                 TreeNode treeNode = e.Node;
 
@@ -461,7 +461,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 {
                     try
                     {
-                        GetMembersOfSharePointGroup(HttpUtility.HtmlDecode(treeNode.Text), sorWeb, treeNode, siteUserInfoListID);
+                        GetMembersOfSharePointGroup(HttpUtility.HtmlDecode(treeNode.Text), web, treeNode, siteUserInfoListID);
                     }
                     catch (Exception exception)
                     {
@@ -480,7 +480,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                         {
                             try
                             {
-                                GetMembersOfAdGroup(HttpUtility.HtmlDecode(treeNode.Text), principalContext, treeNode, sorSiteUrl, sorWeb, siteUserInfoListID);
+                                GetMembersOfAdGroup(HttpUtility.HtmlDecode(treeNode.Text), principalContext, treeNode, siteUrl, web, siteUserInfoListID);
 
                             }
                             catch (Exception exception)
@@ -492,7 +492,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                         {
                             try
                             {
-                                GetGroupMembersFromSpecificOu(HttpUtility.HtmlDecode(treeNode.Text), treeNode, sorWeb.Site.Url, LdapQuery);
+                                GetGroupMembersFromSpecificOu(HttpUtility.HtmlDecode(treeNode.Text), treeNode, web.Site.Url, LdapQuery);
 
                             }
                             catch (Exception exception)
@@ -566,9 +566,9 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                                 using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain))
                                 {
 
-                                    string sorUserInfoUrl = siteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + userListId + "&ID=" + user.ID;
+                                    string userInfoUrl = siteUrl + "/_layouts/listform.aspx?PageType=4&ListId=" + userListId + "&ID=" + user.ID;
 
-                                    CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.LoginName, user.Name, sorUserInfoUrl), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", sorUserInfoUrl,
+                                    CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.LoginName, user.Name, userInfoUrl), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", userInfoUrl,
                                         DisplayUserDetails, Guid.NewGuid() + ";user;" + user.LoginName, DisplayUserDetails, treeNode, "_blank", null);
 
                                 }
@@ -643,7 +643,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                                 if (userPrincipal != null)
                                 {
                                     // Construct user info URL
-                                    string sorUserInfoUrl = "";
+                                    string userInfoUrl = "";
 
                                     try
                                     {
@@ -656,7 +656,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                                                 // So as not to invoke User Info Page for user that doesnt exist in sharepoint
                                                 if (spUsers.Cast<SPUser>().FirstOrDefault(u => string.Equals(u.Email, userEmail, StringComparison.CurrentCultureIgnoreCase)) != null)
                                                 {
-                                                    sorUserInfoUrl = string.Format("{0}/_layouts/listform.aspx?PageType=4&ListId={1}&ID={2}", siteUrl, userListId, spUsers.GetByEmail(userEmail).ID);
+                                                    userInfoUrl = string.Format("{0}/_layouts/listform.aspx?PageType=4&ListId={1}&ID={2}", siteUrl, userListId, spUsers.GetByEmail(userEmail).ID);
                                                 }
                                                 
                                                 
@@ -666,7 +666,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                                         catch (Exception exception)
                                         {
                                             Logger.ToLog(exception);
-                                            sorUserInfoUrl = "";
+                                            userInfoUrl = "";
 
                                             _errors = _errors + exception.Message + " " + userPrincipal.Name + " " + Environment.NewLine;
                                         }
@@ -676,8 +676,8 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
 
                                         // Placed in finally so that the user node is added even
                                         // when the info-page lookup failed.
-                                        CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, userPrincipal.SamAccountName, (string.IsNullOrEmpty(userPrincipal.DisplayName) ? userPrincipal.Name : userPrincipal.DisplayName), sorUserInfoUrl), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", sorUserInfoUrl,
-                                               DisplayUserDetails, Guid.NewGuid() + ";user;" + userPrincipal.SamAccountName, DisplayUserDetails, treeNode, (sorUserInfoUrl != "" ? "_blank" : ""), null);
+                                        CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, userPrincipal.SamAccountName, (string.IsNullOrEmpty(userPrincipal.DisplayName) ? userPrincipal.Name : userPrincipal.DisplayName), userInfoUrl), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", userInfoUrl,
+                                               DisplayUserDetails, Guid.NewGuid() + ";user;" + userPrincipal.SamAccountName, DisplayUserDetails, treeNode, (userInfoUrl != "" ? "_blank" : ""), null);
 
                                         userPrincipal.Dispose();
                                     }
@@ -762,8 +762,8 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         /// <param name="ldapQuery">Ldap query string (Ldapserver.Domainname.com)</param>
         private void DisplayGroupsFromOu(PrincipalContext principalContext, TreeView treeView, string ldapQuery)
         {
-            SPSite sorSpSite = SPContext.Current.Site;
-            string sorSiteUrl = sorSpSite.Url;
+            SPSite site = SPContext.Current.Site;
+            string siteUrl = site.Url;
 
             // Where to search
             UserPrincipal userPrincipal = new UserPrincipal(principalContext);
@@ -780,7 +780,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             {
                 foreach (UserPrincipal user in userPrincipalSearchResult)
                 {
-                    CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.SamAccountName, (string.IsNullOrEmpty(user.DisplayName) ? user.Name : user.DisplayName), ""), sorSiteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", "",
+                    CreateNewTreeNode(GetLyncStatusAttributeValue(principalContext, user.SamAccountName, (string.IsNullOrEmpty(user.DisplayName) ? user.Name : user.DisplayName), ""), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/user.png", "",
                                                DisplayUserDetails, Guid.NewGuid() + ";user;" + user.SamAccountName, DisplayUserDetails, null, "", treeView);
                 }
             }
@@ -800,7 +800,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
             {
                 foreach (GroupPrincipal item in principalSearchResult)
                 {
-                    CreateNewTreeNode(HttpUtility.HtmlEncode(item.Name), sorSiteUrl + "/_layouts/15/images/ADGroupMembersWebPart/Domaingroup.png", "",
+                    CreateNewTreeNode(HttpUtility.HtmlEncode(item.Name), siteUrl + "/_layouts/15/images/ADGroupMembersWebPart/Domaingroup.png", "",
                                 true, Guid.NewGuid() + ";SecurityGroup", true, null, "", treeView);
 
                 }
