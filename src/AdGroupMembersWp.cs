@@ -370,8 +370,6 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                     // yields null, and the icon then gets an empty address.
                     UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, userSamAccountName);
 
-                    string userNameWithLyncSpan;
-
                     string displayLyncValue = "";
 
                     // Display lync status next to a display name
@@ -407,12 +405,10 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                     // text. The icon is placed outside that link, and the name is wrapped in a new
                     // anchor to the info URL, or "#" when there is none. The GUID keeps each icon
                     // id distinct on the page.
-                    userNameWithLyncSpan = string.Format("</a><span class='ms-imnSpan'>\r\n                                                            <a href='#' onclick='IMNImageOnClick(event);return false;' class='ms-imnlink ms-spimn-presenceLink' >\r\n                                                                <span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'>\r\n                                                                    <img name='imnmark' title='' showofflinepawn='1' class='ms-spimn-img ms-spimn-presence-disconnected-10x10x32' src='/_layouts/15/images/spimn.png?rev=23' alt='User Presence' sip='{0}' id='imn_{1},type=smtp' />\r\n                                                                </span>\r\n                                                            </a>\r\n                                                    </span><a href='{2}'>{3}</a>",
+                    userNameWithLyncSpanImage = string.Format("</a><span class='ms-imnSpan'>\r\n                                                            <a href='#' onclick='IMNImageOnClick(event);return false;' class='ms-imnlink ms-spimn-presenceLink' >\r\n                                                                <span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'>\r\n                                                                    <img name='imnmark' title='' showofflinepawn='1' class='ms-spimn-img ms-spimn-presence-disconnected-10x10x32' src='/_layouts/15/images/spimn.png?rev=23' alt='User Presence' sip='{0}' id='imn_{1},type=smtp' />\r\n                                                                </span>\r\n                                                            </a>\r\n                                                    </span><a href='{2}'>{3}</a>",
                         HttpUtility.HtmlEncode(displayLyncValue), Guid.NewGuid(), string.IsNullOrEmpty(userInfoUrl) ? "#" : HttpUtility.HtmlEncode(userInfoUrl), HttpUtility.HtmlEncode(userName));
 
                     #endregion
-
-                    userNameWithLyncSpanImage = userNameWithLyncSpan;
 
                 }
                 catch (Exception exception)
