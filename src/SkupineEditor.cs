@@ -198,7 +198,7 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         void opcije_SelectedIndexChanged(object sender, EventArgs e)
         {
             // The items were added without a value, so each value equals its text. This comparison
-            // must match the text on line 51 exactly, or the OU box stays disabled.
+            // must match the second item's text exactly, or the OU box stays disabled.
             if (opcije.SelectedValue == "Display users and groups from specific OU")
             {
                 ou.Enabled = true;
