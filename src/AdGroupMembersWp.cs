@@ -721,10 +721,10 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
         /// <param name="populateOnDemand">Populate node on demand (postback to server)</param>
         /// <param name="value">Node value</param>
         /// <param name="expand">Expand node</param>
-        /// <param name="parenTreeNode">Parent TreeNode object</param>
+        /// <param name="parentTreeNode">Parent TreeNode object</param>
         /// <param name="target">Node link target</param>
         /// <param name="treeView">Tree view control</param>
-        private void CreateNewTreeNode(string name, string imageUrl, string navigateUrl, bool populateOnDemand, string value, bool expand, TreeNode parenTreeNode, string target, TreeView treeView)
+        private void CreateNewTreeNode(string name, string imageUrl, string navigateUrl, bool populateOnDemand, string value, bool expand, TreeNode parentTreeNode, string target, TreeView treeView)
         {
             TreeNode treeNode = new TreeNode(name);
             treeNode.ImageUrl = imageUrl;
@@ -739,14 +739,14 @@ namespace AdGroupMembersWebPart.WebParts.AdGroupMembersWebPart
                 treeNode.SelectAction = TreeNodeSelectAction.Expand;
             }
 
-            if (parenTreeNode == null)
+            if (parentTreeNode == null)
             {
                 
                 treeView.Nodes.Add(treeNode);
             }
             else
             {
-                parenTreeNode.ChildNodes.Add(treeNode);
+                parentTreeNode.ChildNodes.Add(treeNode);
             }
         }
 
